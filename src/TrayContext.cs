@@ -111,7 +111,7 @@ internal sealed class TrayContext : ApplicationContext
             // Cleared whatever the outcome. If the task faulted, the results are dropped and every
             // module keeps its previous state.
             _probing = false;
-            if (t.IsCompletedSuccessfully) Apply(t.Result);
+            if (t.Status == TaskStatus.RanToCompletion) Apply(t.Result);
         }, ui);
     }
 

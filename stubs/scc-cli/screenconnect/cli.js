@@ -1,0 +1,1 @@
+require('../module-cli.js');
