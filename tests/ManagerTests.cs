@@ -27,6 +27,12 @@ public class ManagerTests : Sandbox
             var form = Open();
             var status = Field<Label>(form, "status");
             Pump(() => status.Text.StartsWith("Activate to request"));
+            string? caption = null;
+            form.BeginInvoke(() => Field<Button>(form, "chatgpt").PerformClick());
+            Pump(() => caption != null, dialog => { caption = dialog.Text; dialog.Close(); });
+            Assert.Equal("ChatGPT connection requirements", caption);
+            form.BeginInvoke(() => Field<Button>(form, "wireClaude").PerformClick());
+            Pump(() => status.Text.StartsWith("Activate your licence first"));
             Field<TextBox>(form, "key").Text = "";
             Field<Button>(form, "connect").PerformClick();
             Pump(() => status.Text == "Enter your company licence key.");
@@ -77,25 +83,25 @@ public class ManagerTests : Sandbox
         Assert.Equal(["screenconnect"], ModuleStore.Installed);
         Assert.NotNull(Row("screenconnect", "Update download"));
 
-        Task? login = null;
-        form.BeginInvoke(() => login = (Task)Invoke(form, "Login", "screenconnect")!);
-        Pump(() => login?.IsCompleted == true, dialog =>
+        Task SignIn(string module, string answer)
         {
-            All(dialog).OfType<TextBox>().First().Text = "acme.screenconnect.com";
-            All(dialog).OfType<Button>().Single(button => button.Text == "Save and sign in").PerformClick();
-        });
-        Assert.Null(login!.Exception);
+            Task? login = null;
+            form.BeginInvoke(() => login = (Task)Invoke(form, "Login", module)!);
+            Pump(() => login?.IsCompleted == true, dialog =>
+            {
+                All(dialog).OfType<TextBox>().First().Text = answer;
+                All(dialog).OfType<Button>().Single(button => button.Text == "Save and sign in").PerformClick();
+            });
+            return login!;
+        }
+        Assert.Null(SignIn("screenconnect", "acme.screenconnect.com").Exception);
         Assert.Equal("Logged in. You can connect your MCP client.", status.Text);
         Assert.Contains("https://acme.screenconnect.com/", File.ReadAllText(Path.Combine(Home, ".scc-cli", "screenconnect-session.json")));
 
-        Task? o365 = null;
-        form.BeginInvoke(() => o365 = (Task)Invoke(form, "Login", "o365")!);
-        Pump(() => o365?.IsCompleted == true, dialog =>
-        {
-            All(dialog).OfType<TextBox>().First().Text = "Acme";
-            All(dialog).OfType<Button>().Single(button => button.Text == "Save and sign in").PerformClick();
-        });
-        Assert.Contains("requires an installed, licensed IT Glue module", o365.Exception!.InnerException!.Message);
+        Assert.Contains("requires an installed, licensed IT Glue module", SignIn("o365", "Acme").Exception!.InnerException!.Message);
+        client.Releases["itglue"] = packages.Release("itglue");
+        Task.Run(() => ModuleStore.Install(client, "itglue")).Wait();
+        Assert.Contains("O365 needs Microsoft ExchangeOnlineManagement", SignIn("o365", "Acme").Exception!.InnerException!.Message);
         Exit(form);
     });
 

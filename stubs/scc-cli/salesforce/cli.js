@@ -1,1 +1,2 @@
+// Stand-in for the salesforce module's CLI: see ../module-cli.js.
 require('../module-cli.js');

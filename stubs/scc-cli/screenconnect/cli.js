@@ -1,1 +1,2 @@
+// Stand-in for the screenconnect module's CLI: see ../module-cli.js.
 require('../module-cli.js');
