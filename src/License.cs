@@ -5,12 +5,6 @@ using System.Text.Json;
 namespace SaasAiConnector;
 
 /// <summary>
-/// The claims that a licence token carries, with LicenseInfo's fields, so that a token reads back
-/// as a LicenseInfo.
-/// </summary>
-internal sealed record LicenseClaims<TName, TTier, TModules, TExp, TId>(TName Name, TTier Tier, TModules Modules, TExp Exp, TId Id);
-
-/// <summary>
 /// Licence tokens: the claims as JSON and an RSA SHA-256 signature over them, both in Base64,
 /// joined by a dot.
 /// </summary>
@@ -27,7 +21,7 @@ internal static class License
         return (rsa.ToXmlString(true), rsa.ToXmlString(false));
     }
 
-    internal static string Mint(string privateKey, LicenseClaims<string, string, string[], long?, string> claims)
+    internal static string Mint(string privateKey, LicenseInfo claims)
     {
         var body = JsonSerializer.SerializeToUtf8Bytes(claims);
         using var rsa = new RSACryptoServiceProvider();

@@ -55,7 +55,7 @@ internal static class SelfTest
 
         // --- licence system ---
         var (priv, pub) = License.GenerateKeypair();
-        var good = License.Mint(priv, new LicenseClaims<string, string, string[], long?, string>("Test", "pro", new[] { "screenconnect" }, null, "t1"));
+        var good = License.Mint(priv, new LicenseInfo("Test", "pro", new[] { "screenconnect" }, null, "t1"));
         if (!License.Verify(good, pub, out var lic) || lic is null)
         { Console.WriteLine("FAIL: valid licence rejected"); failures++; }
         else
@@ -66,7 +66,7 @@ internal static class SelfTest
         // Picking "bb" when the token ends in "a" guarantees the last character changes.
         var tampered = good[..^2] + (good.EndsWith("a") ? "bb" : "aa");
         if (License.Verify(tampered, pub, out _)) { Console.WriteLine("FAIL: tampered licence accepted"); failures++; }
-        var expired = License.Mint(priv, new LicenseClaims<string, string, string[], long?, string>("Old", "pro", new[] { "all" },
+        var expired = License.Mint(priv, new LicenseInfo("Old", "pro", new[] { "all" },
             DateTimeOffset.UtcNow.AddDays(-1).ToUnixTimeSeconds(), "t2"));
         // The return value is ignored. The check is that an expired licence still parses and
         // reports Expired.

@@ -12,7 +12,7 @@ public class RuleTests : Sandbox
     public void TokenFromAnotherKeyIsRefused()
     {
         var (otherKey, _) = License.GenerateKeypair();
-        var token = License.Mint(otherKey, new LicenseClaims<string, string, string[], long?, string>("Acme", "pro", ["all"], null, "x"));
+        var token = License.Mint(otherKey, new LicenseInfo("Acme", "pro", ["all"], null, "x"));
         Assert.False(License.Verify(token, out _));
     }
 
